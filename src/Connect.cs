@@ -13,6 +13,7 @@ namespace DLinqEntityGenerator
 	using System.Data.SqlClient;	
 	using EnvDTE;
 	using EnvDTE80;
+	using Microsoft.VisualStudio.CommandBars;
 		
 	/// <summary>The object for implementing an Add-in.</summary>
 	/// <seealso class='IDTExtensibility2' />
@@ -25,6 +26,29 @@ namespace DLinqEntityGenerator
         /// <summary>Implements the constructor for the Add-in object. Place your initialization code within this method.</summary>
 		public Connect()
 		{
+		}
+
+		/// <summary>Implements the OnConnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being loaded.</summary>
+		/// <param term='application'>Root object of the host application.</param>
+		/// <param term='connectMode'>Describes how the Add-in is being loaded.</param>
+		/// <param term='addInInst'>Object representing this Add-in.</param>
+		/// <seealso class='IDTExtensibility2' />
+		public void OnConnection(object application, ext_ConnectMode connectMode, object addInInst, ref Array custom)
+		{
+			_applicationObject = (DTE2)application;
+			_addInInstance = (AddIn)addInInst;
+			if(connectMode == ext_ConnectMode.ext_cm_UISetup)
+			{
+				// The command is registered once, when Visual Studio sets up the add-in's UI, and
+				// its control is put on the Tools menu.
+				object []contextGUIDS = new object[] { };
+				Commands2 commands = (Commands2)_applicationObject.Commands;
+				CommandBar menuBarCommandBar = ((CommandBars)_applicationObject.CommandBars)["MenuBar"];
+				CommandBarPopup toolsPopup = (CommandBarPopup)menuBarCommandBar.Controls["Tools"];
+
+				Command command = commands.AddNamedCommand2(_addInInstance, "DLinqEntityGenerator", "DLinq Entity Generator", "Generates DLinq entity classes from a database", true, 59, ref contextGUIDS, (int)vsCommandStatus.vsCommandStatusSupported+(int)vsCommandStatus.vsCommandStatusEnabled, (int)vsCommandStyle.vsCommandStylePictAndText, vsCommandControlType.vsCommandControlTypeButton);
+				command.AddControl(toolsPopup.CommandBar, 1);
+			}
 		}
 		
 		/// <summary>Implements the OnDisconnection method of the IDTExtensibility2 interface. Receives notification that the Add-in is being unloaded.</summary>
