@@ -17,7 +17,7 @@ dotnet build stubs/SqlServer -nologo -v q
 dotnet build tests -nologo -v q
 mono stubs/SqlServer/bin/Debug/net48/SqlServer.exe 14330 &
 trap "kill $!" EXIT
-until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.5; done
+timeout 60 bash -c 'until (exec 3<>/dev/tcp/127.0.0.1/14330) 2>/dev/null; do sleep 0.5; done'
 export MONO_IOMAP=all
 if [ "$1" = start ]; then
 	echo "Connection string: Server=127.0.0.1,14330;Database=Sample;User Id=dlinq;Password=dlinq"

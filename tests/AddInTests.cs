@@ -2,6 +2,7 @@ namespace DLinqEntityGenerator.Tests
 {
 	using System;
 	using System.IO;
+	using System.Linq;
 	using System.Xml;
 	using System.Data.SqlClient;
 	using System.Windows.Forms;
@@ -71,14 +72,8 @@ namespace DLinqEntityGenerator.Tests
 			Assert.Equal("Tables: Customers Orders|Views: CustomerOrders|Procedures: AddCustomer DeleteOldOrders GetCustomerOrders|Functions: OrderCount",Tree(frm));
 			frm.btnFinish.PerformClick();
 
-			Assert.Equal("Sample",args.DBName);
-			Assert.Equal(7,args.DBObjects.Count);
 			DBObject function=(DBObject)args.DBObjects[6];
-			Assert.Equal(DBObjectTypes.Function,function.ObjectType);
-			Assert.Equal("int",function.RoutineDataType);
-			Assert.Equal(LanguageTypes.VisualBasic,args.LanguageType);
-			Assert.True(args.UseOneOnlyFile && args.CreateProject && !args.GenerateXML);
-			Assert.Equal("/tmp/out",args.Path);
+			Assert.Equal("Sample 7 OrderCount Function int VisualBasic True Lib False /tmp/out",string.Join(" ",args.DBName,args.DBObjects.Count,function.ObjectFriendlyName,function.ObjectType,function.RoutineDataType,args.LanguageType,args.UseOneOnlyFile,args.ProjectName,args.GenerateXML,args.Path));
 			Assert.False(frm.Visible);
 		}
 
@@ -98,13 +93,14 @@ namespace DLinqEntityGenerator.Tests
 		{
 			DBHelper db=new DBHelper(ConnectionString);
 			db.OpenConnection();
-			XmlDocument rowset;
-			string errors;
+			XmlDocument rowset=null;
+			string errors=null;
 			string template=new Uri(new Uri(typeof(DBHelper).Assembly.CodeBase),"Templates/execute_procedure.xsl").LocalPath;
-			Assert.Equal(ProcedureTypes.Rowset,db.GetProcedureType("GetCustomerOrders",db.GetRoutineParameters("GetCustomerOrders"),template,out rowset,out errors));
+			Func<string,ProcedureTypes> classify=name => db.GetProcedureType(name,db.GetRoutineParameters(name),template,out rowset,out errors);
+			Assert.Equal(ProcedureTypes.Rowset,classify("GetCustomerOrders"));
 			Assert.Equal("OrderID,int,No ,1,|orderDate,datetime,YES,0,|Total,decimal,YES,0,|Shipped,bit,No ,0,",Columns(rowset));
-			Assert.Equal(ProcedureTypes.ReturnValue,db.GetProcedureType("DeleteOldOrders",db.GetRoutineParameters("DeleteOldOrders"),template,out rowset,out errors));
-			Assert.Equal(ProcedureTypes.UnableToHandleSQL,db.GetProcedureType("AddCustomer",db.GetRoutineParameters("AddCustomer"),template,out rowset,out errors));
+			Assert.Equal(ProcedureTypes.ReturnValue,classify("DeleteOldOrders"));
+			Assert.Equal(ProcedureTypes.UnableToHandleSQL,classify("AddCustomer"));
 			Assert.Contains("Number = 1048",errors);
 			Assert.Contains("EXEC [AddCustomer] NULL",errors);
 			db.CloseConnection();
@@ -122,11 +118,9 @@ namespace DLinqEntityGenerator.Tests
 		{
 			string dir=Generate(LanguageTypes.CSharp,false,"",false);
 			Assert.Equal("CustomerOrders.cs Customers.cs GetCustomerOrdersRowset.cs Orders.cs SampleDataContext.cs strDBObjectsXML.xml",Files(dir));
-			foreach (string file in Directory.GetFiles(dir))
-			{
-				Assert.DoesNotContain("&lt;",File.ReadAllText(file));
-				Assert.DoesNotContain("<errors>",File.ReadAllText(file));
-			}
+			string all=string.Concat(Directory.GetFiles(dir).Select(File.ReadAllText));
+			Assert.DoesNotContain("&lt;",all);
+			Assert.DoesNotContain("<errors>",all);
 			string customers=File.ReadAllText(dir + "/Customers.cs"),orders=File.ReadAllText(dir + "/Orders.cs"),context=File.ReadAllText(dir + "/SampleDataContext.cs");
 			Assert.Contains("[Table(Name=\"Customers\")]",customers);
 			Assert.Contains("[Column(Name=\"CustomerID\", Storage=\"_CustomerID\", DBType=\"int NOT NULL IDENTITY\", Id=true, AutoGen=true)]",customers);
@@ -202,12 +196,9 @@ namespace DLinqEntityGenerator.Tests
 		{
 			frm.txtConnectionString.Text=ConnectionString;
 			frm.btnConnect.PerformClick();
-			foreach (TreeNode branch in frm.tvObjects.Nodes)
+			foreach (TreeNode node in frm.tvObjects.Nodes.Cast<TreeNode>().SelectMany(b => b.Nodes.Cast<TreeNode>()))
 			{
-				foreach (TreeNode node in branch.Nodes)
-				{
-					node.Checked=true;
-				}
+				node.Checked=true;
 			}
 			frm.cboLanguage.SelectedItem=language;
 			frm.chkUseOneOnlyFile.Checked=oneFile;
@@ -217,39 +208,21 @@ namespace DLinqEntityGenerator.Tests
 			frm.chkUseMapping.Checked=map;
 		}
 
+		/// <summary>Per column: friendly name, data type, nullability, identity, constraint and any other attributes named.</summary>
 		static string Columns(XmlDocument doc,params string[] more)
 		{
-			string s=string.Empty;
-			foreach (XmlElement c in doc.DocumentElement.SelectNodes("column"))
-			{
-				s+=(s.Length>0 ? "|" : "") + c.GetAttribute("column_friendly_name") + "," + c.GetAttribute("data_type") + "," + c.GetAttribute("is_nullable") + "," + c.GetAttribute("identity") + "," + c.GetAttribute("constraint_type");
-				foreach (string a in more)
-				{
-					s+="," + c.GetAttribute(a);
-				}
-			}
-			return s;
+			string[] names=new string[] {"column_friendly_name","data_type","is_nullable","identity","constraint_type"}.Concat(more).ToArray();
+			return string.Join("|",doc.DocumentElement.SelectNodes("column").Cast<XmlElement>().Select(c => string.Join(",",names.Select(c.GetAttribute))));
 		}
 
 		static string Files(string dir)
 		{
-			string[] files=Array.ConvertAll(Directory.GetFiles(dir),Path.GetFileName);
-			Array.Sort(files,StringComparer.Ordinal);
-			return string.Join(" ",files);
+			return string.Join(" ",Directory.GetFiles(dir).Select(Path.GetFileName).OrderBy(f => f,StringComparer.Ordinal));
 		}
 
 		static string Tree(frmWizard frm)
 		{
-			string s=string.Empty;
-			foreach (TreeNode branch in frm.tvObjects.Nodes)
-			{
-				s+=(s.Length>0 ? "|" : "") + branch.Text + ":";
-				foreach (DBObjectTreeNode node in branch.Nodes)
-				{
-					s+=" " + node.DBObj.ObjectName;
-				}
-			}
-			return s;
+			return string.Join("|",frm.tvObjects.Nodes.Cast<TreeNode>().Select(b => b.Text + ":" + string.Concat(b.Nodes.Cast<DBObjectTreeNode>().Select(n => " " + n.DBObj.ObjectName))));
 		}
 	}
 }

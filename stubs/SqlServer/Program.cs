@@ -1,7 +1,6 @@
 // A stand-in for SQL Server, which these machines lack. It listens on the loopback address at the
 // port given on its command line, speaks just enough TDS for System.Data.SqlClient, and hands each
 // statement to MariaDB through MySqlConnector, which does the real work.
-// Usage: SqlServer.exe PORT [MARIADB-SERVER]
 namespace SqlServer
 {
 	using System;
@@ -23,26 +22,24 @@ namespace SqlServer
 			listener.Start();
 			while (true)
 			{
-				Session session=new Session(listener.AcceptTcpClient().GetStream(),args.Length>1 ? args[1] : "localhost");
+				Session session=new Session(listener.AcceptTcpClient().GetStream());
 				new Thread(session.Run).Start();
 			}
 		}
 	}
 
-	/// <summary>One client connection and the MariaDB connection opened with its login.</summary>
+	/// <summary>One client connection and the MariaDB connection on this machine opened with its login.</summary>
 	public class Session
 	{
 		// PRELOGIN answer: VERSION, ENCRYPTION (not supported), INSTOPT, MARS, then their values.
 		static readonly byte[] PreLogin={0,0,21,0,6, 1,0,27,0,1, 2,0,28,0,1, 4,0,29,0,1, 0xFF, 9,0,0,0,0,0, 2, 0, 0};
 
 		Stream stream;
-		string server;
 		MySqlConnection db;
 
-		public Session(Stream stream,string server)
+		public Session(Stream stream)
 		{
 			this.stream=stream;
-			this.server=server;
 		}
 
 		public void Run()
@@ -55,27 +52,17 @@ namespace SqlServer
 					byte[] data=Receive(out type);
 					MemoryStream m=new MemoryStream();
 					BinaryWriter w=new BinaryWriter(m);
-					if (type==0x12)
+					switch (type)
 					{
-						w.Write(PreLogin);
-					}
-					else if (type==0x10)
-					{
-						Login(data,w);
-					}
-					else if (type==0x01)
-					{
-						// SQLBatch: ALL_HEADERS, whose first DWORD is its length, then the text.
-						int i=BitConverter.ToInt32(data,0);
-						Execute(Encoding.Unicode.GetString(data,i,data.Length-i),new List<MySqlParameter>(),w);
-					}
-					else if (type==0x03)
-					{
-						Rpc(data,w);
-					}
-					else
-					{
-						Done(w,0,0);
+						case 0x12: w.Write(PreLogin); break;
+						case 0x10: Login(data,w); break;
+						case 0x03: Rpc(data,w); break;
+						case 0x01:
+							// SQLBatch: ALL_HEADERS, whose first DWORD is its length, then the text.
+							int i=BitConverter.ToInt32(data,0);
+							Execute(Encoding.Unicode.GetString(data,i,data.Length-i),new List<MySqlParameter>(),w);
+							break;
+						default: Done(w,0,0); break;
 					}
 					Send(m.ToArray());
 				}
@@ -138,7 +125,7 @@ namespace SqlServer
 		void Login(byte[] d,BinaryWriter w)
 		{
 			MySqlConnectionStringBuilder cs=new MySqlConnectionStringBuilder();
-			cs.Server=server;
+			cs.Server="localhost";
 			cs.UserID=LoginField(d,40,false);
 			cs.Password=LoginField(d,44,true);
 			cs.Database=LoginField(d,68,false);
