@@ -34,6 +34,10 @@ namespace SqlServer
 		// PRELOGIN answer: VERSION, ENCRYPTION (not supported), INSTOPT, MARS, then their values.
 		static readonly byte[] PreLogin={0,0,21,0,6, 1,0,27,0,1, 2,0,28,0,1, 4,0,29,0,1, 0xFF, 9,0,0,0,0,0, 2, 0, 0};
 
+		// Kinds of column with a nullable TDS type (with a length) and a fixed-length one; their size.
+		const string FixedKinds="bilft";
+		static readonly byte[] NullableTypes={0x68,0x26,0x26,0x6D,0x6F},FixedTypes={0x32,0x38,0x7F,0x3E,0x3D},Sizes={1,4,8,8,8};
+
 		Stream stream;
 		MySqlConnection db;
 
@@ -259,23 +263,27 @@ namespace SqlServer
 					: code==TypeCode.Single || code==TypeCode.Double ? 'f'
 					: code==TypeCode.Decimal ? 'd'
 					: code==TypeCode.DateTime ? 't' : 's';
+				bool nullable=(bool)column["AllowDBNull"];
+				int k=FixedKinds.IndexOf(kinds[i]);
 				w.Write(0);
-				w.Write((ushort)(((bool)column["AllowDBNull"] ? 0x01 : 0) | ((bool)column["IsAutoIncrement"] ? 0x10 : 0)));
-				switch (kinds[i])
+				w.Write((ushort)((nullable ? 0x01 : 0) | ((bool)column["IsAutoIncrement"] ? 0x10 : 0)));
+				if (k>=0)
 				{
-					case 'b': w.Write(new byte[] {0x68,1}); break;
-					case 'i': w.Write(new byte[] {0x26,4}); break;
-					case 'l': w.Write(new byte[] {0x26,8}); break;
-					case 'f': w.Write(new byte[] {0x6D,8}); break;
-					case 't': w.Write(new byte[] {0x6F,8}); break;
-					case 'd': w.Write(new byte[] {0x6A,17,Convert.ToByte(column["NumericPrecision"]),Convert.ToByte(column["NumericScale"])}); break;
-					default:
-						int size=Convert.ToInt32(column["ColumnSize"]);
-						kinds[i]=size>0 && size<=4000 ? 's' : 'm';
-						w.Write((byte)0xE7);
-						w.Write((ushort)(kinds[i]=='s' ? size*2 : 0xFFFF));
-						w.Write(new byte[] {9,4,0xD0,0,0x34});
-						break;
+					// SqlClient reads a column that is not nullable as of the fixed-length type.
+					w.Write(nullable ? new byte[] {NullableTypes[k],Sizes[k]} : new byte[] {FixedTypes[k]});
+					kinds[i]=nullable ? kinds[i] : char.ToUpper(kinds[i]);
+				}
+				else if (kinds[i]=='d')
+				{
+					w.Write(new byte[] {0x6A,17,Convert.ToByte(column["NumericPrecision"]),Convert.ToByte(column["NumericScale"])});
+				}
+				else
+				{
+					int size=Convert.ToInt32(column["ColumnSize"]);
+					kinds[i]=size>0 && size<=4000 ? 's' : 'm';
+					w.Write((byte)0xE7);
+					w.Write((ushort)(kinds[i]=='s' ? size*2 : 0xFFFF));
+					w.Write(new byte[] {9,4,0xD0,0,0x34});
 				}
 				w.Write(Text(r.GetName(i)));
 			}
@@ -321,16 +329,19 @@ namespace SqlServer
 				w.Write((byte)0);
 				return;
 			}
-			switch (kind)
+			if (FixedKinds.IndexOf(kind)>=0)
 			{
-				case 'b': w.Write((byte)1); w.Write(Convert.ToBoolean(v)); break;
-				case 'i': w.Write((byte)4); w.Write(Convert.ToInt32(v)); break;
-				case 'l': w.Write((byte)8); w.Write(Convert.ToInt64(v)); break;
-				case 'f': w.Write((byte)8); w.Write(Convert.ToDouble(v)); break;
+				w.Write(Sizes[FixedKinds.IndexOf(kind)]);
+			}
+			switch (char.ToLower(kind))
+			{
+				case 'b': w.Write(Convert.ToBoolean(v)); break;
+				case 'i': w.Write(Convert.ToInt32(v)); break;
+				case 'l': w.Write(Convert.ToInt64(v)); break;
+				case 'f': w.Write(Convert.ToDouble(v)); break;
 				case 't':
 					// Days since 1900-01-01 and 1/300 seconds since midnight.
 					DateTime t=Convert.ToDateTime(v);
-					w.Write((byte)8);
 					w.Write((t.Date-new DateTime(1900,1,1)).Days);
 					w.Write((int)(t.TimeOfDay.Ticks*300/TimeSpan.TicksPerSecond));
 					break;
