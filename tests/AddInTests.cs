@@ -178,6 +178,10 @@ namespace DLinqEntityGenerator.Tests
 			EventHandler idle=null;
 			idle=delegate
 			{
+				if (Application.OpenForms.Count==0)
+				{
+					return;
+				}
 				frmWizard frm=(frmWizard)Application.OpenForms[0];
 				Application.Idle-=idle;
 				Fill(frm,language,oneFile,dir,project,map);
