@@ -36,6 +36,7 @@ namespace SqlServer
 
 		// Kinds of column with a nullable TDS type (with a length) and a fixed-length one; their size.
 		const string FixedKinds="bilft";
+		static readonly byte[] Collation={9,4,0xD0,0,0x34};
 		static readonly byte[] NullableTypes={0x68,0x26,0x26,0x6D,0x6F},FixedTypes={0x32,0x38,0x7F,0x3E,0x3D},Sizes={1,4,8,8,8};
 
 		Stream stream;
@@ -144,7 +145,7 @@ namespace SqlServer
 				return;
 			}
 			Token(w,0xE3,new byte[] {1},Text(cs.Database),Text(cs.Database));
-			Token(w,0xE3,new byte[] {7,5,9,4,0xD0,0,0x34,0});
+			Token(w,0xE3,new byte[] {7,5},Collation,new byte[] {0});
 			Token(w,0xE3,new byte[] {4},Text("4096"),Text("4096"));
 			Token(w,0xAD,new byte[] {1,0x74,0,0,4},Text("SqlServer stand-in"),new byte[] {1,0,0,0});
 			Done(w,0,0);
@@ -283,7 +284,7 @@ namespace SqlServer
 					kinds[i]=size>0 && size<=4000 ? 's' : 'm';
 					w.Write((byte)0xE7);
 					w.Write((ushort)(kinds[i]=='s' ? size*2 : 0xFFFF));
-					w.Write(new byte[] {9,4,0xD0,0,0x34});
+					w.Write(Collation);
 				}
 				w.Write(Text(r.GetName(i)));
 			}
@@ -329,9 +330,10 @@ namespace SqlServer
 				w.Write((byte)0);
 				return;
 			}
-			if (FixedKinds.IndexOf(kind)>=0)
+			int k=FixedKinds.IndexOf(kind);
+			if (k>=0)
 			{
-				w.Write(Sizes[FixedKinds.IndexOf(kind)]);
+				w.Write(Sizes[k]);
 			}
 			switch (char.ToLower(kind))
 			{
