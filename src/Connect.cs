@@ -9,6 +9,7 @@ namespace DLinqEntityGenerator
 	using System.Collections;
 	using System.Media;
 	using System.Resources;
+	using System.Security;
 	using Extensibility;
 	using System.Data.SqlClient;	
 	using EnvDTE;
@@ -246,10 +247,9 @@ namespace DLinqEntityGenerator
 										prj.ProjectItems.AddFromFile(e.Path + @"\" + dbObj.ObjectFriendlyName + "." + e.FileExtension);
 									}
 								}
-								// Names are concatenated into attributes unescaped. The column
-								// document's root element is dropped and only its children are
-								// embedded.
-								strDBObjectsXML+="<dbobject name=\"" + dbObj.ObjectName + "\"  friendly_name=\"" + dbObj.ObjectFriendlyName + "\" type=\"" + dbObj.ObjectType + "\">" + xmlColumns.DocumentElement.InnerXml + "</dbobject>";
+								// Names are escaped into the attributes. The column document's
+								// root element is dropped and only its children are embedded.
+								strDBObjectsXML+="<dbobject name=\"" + SecurityElement.Escape(dbObj.ObjectName) + "\"  friendly_name=\"" + dbObj.ObjectFriendlyName + "\" type=\"" + dbObj.ObjectType + "\">" + xmlColumns.DocumentElement.InnerXml + "</dbobject>";
 							break;
 
 							case DBObjectTypes.Procedure:
@@ -263,7 +263,7 @@ namespace DLinqEntityGenerator
 								// filled but not used here.
 								ProcedureTypes oProcedureType=DbHelper.GetProcedureType(dbObj.ObjectName,xmlParams,PathPart + @"\Templates\execute_procedure.xsl",out xmlRowsetMetaData,out strErrors);
 																
-								strDBObjectsXML+="<dbobject name=\"" + dbObj.ObjectName + "\"  friendly_name=\"" + dbObj.ObjectFriendlyName + "\" type=\"" + dbObj.ObjectType + "\" procedure_type=\"" + oProcedureType + "\" >";
+								strDBObjectsXML+="<dbobject name=\"" + SecurityElement.Escape(dbObj.ObjectName) + "\"  friendly_name=\"" + dbObj.ObjectFriendlyName + "\" type=\"" + dbObj.ObjectType + "\" procedure_type=\"" + oProcedureType + "\" >";
 								strDBObjectsXML+=xmlParams.DocumentElement.InnerXml;
 
 								if (oProcedureType == ProcedureTypes.Rowset)
@@ -294,7 +294,7 @@ namespace DLinqEntityGenerator
 							break;
 
 							case DBObjectTypes.Function:
-								strDBObjectsXML+="<dbobject name=\"" + dbObj.ObjectName + "\"  friendly_name=\"" + dbObj.ObjectFriendlyName + "\" type=\"" + dbObj.ObjectType + "\" data_type=\"" + dbObj.RoutineDataType + "\" >";
+								strDBObjectsXML+="<dbobject name=\"" + SecurityElement.Escape(dbObj.ObjectName) + "\"  friendly_name=\"" + dbObj.ObjectFriendlyName + "\" type=\"" + dbObj.ObjectType + "\" data_type=\"" + dbObj.RoutineDataType + "\" >";
 
 								XmlDocument xmlParams2=DbHelper.GetRoutineParameters(dbObj.ObjectName);
 								

@@ -8,6 +8,7 @@ namespace DLinqEntityGenerator
 	using System.Data.SqlClient; // Use SQL Server .NET Data Provider
 	using System.Xml.XPath;
 	using System.Collections;
+	using System.Security;
 
 	/// <summary>
 	/// Wraps one SqlConnection for reading metadata and running the XSLT templates. OpenConnection
@@ -187,6 +188,15 @@ namespace DLinqEntityGenerator
 				for (Exception iEx=e;iEx!=null;iEx=iEx.InnerException)
 				{
 				}					
+				throw;
+			}
+			finally
+			{
+				// Closing the reader frees the shared connection for the next command.
+				if (xmlRdr!=null)
+				{
+					xmlRdr.Close();
+				}
 			}
 			return xmlTable;
 
@@ -215,6 +225,14 @@ namespace DLinqEntityGenerator
 				for (Exception iEx=e;iEx!=null;iEx=iEx.InnerException)
 				{
 				}					
+				throw;
+			}
+			finally
+			{
+				if (xmlRdr!=null)
+				{
+					xmlRdr.Close();
+				}
 			}
 			return xmlTable;
 
@@ -243,6 +261,14 @@ namespace DLinqEntityGenerator
 				for (Exception iEx=e;iEx!=null;iEx=iEx.InnerException)
 				{
 				}					
+				throw;
+			}
+			finally
+			{
+				if (xmlRdr!=null)
+				{
+					xmlRdr.Close();
+				}
 			}
 
 			return xmlTable;
@@ -335,7 +361,7 @@ namespace DLinqEntityGenerator
 				if (dr.FieldCount > 0)
 				{
  					rowsetMetaDataDoc=new XmlDocument();
-					rowsetMetaDataDoc.LoadXml("<table name=\"" + procedureName + "Rowset\" friendly_name=\"" + CreateFriendlyName(procedureName) + "Rowset\"></table>");
+					rowsetMetaDataDoc.LoadXml("<table name=\"" + SecurityElement.Escape(procedureName) + "Rowset\" friendly_name=\"" + CreateFriendlyName(procedureName) + "Rowset\"></table>");
 
 					DataTable dt=dr.GetSchemaTable();
 
@@ -350,7 +376,7 @@ namespace DLinqEntityGenerator
 						try
 						{
 							// A value that does not parse as a bool is treated as nullable.
-							e.SetAttribute("is_nullable" , bool.Parse(row["AllowDBNull"].ToString()) ? "YES" : "No ");
+							e.SetAttribute("is_nullable" , bool.Parse(row["AllowDBNull"].ToString()) ? "YES" : "NO");
 						}
 						catch
 						{

@@ -84,6 +84,8 @@ namespace DLinqEntityGenerator.Tests
 			db.OpenConnection();
 			XmlDocument doc=db.GetTableColumns("Orders");
 			db.CloseConnection();
+			// A failure reaches the caller, not an empty document.
+			Assert.Throws<InvalidOperationException>(delegate { db.GetTableColumns("Orders"); });
 			// Friendly names come out of SQL as CreateFriendlyName makes them (order_date).
 			Assert.Equal("OrderID,int,NO,1,PRIMARY KEY,|CustomerID,int,NO,0,FOREIGN KEY,Customers|orderDate,datetime,YES,0,,|Total,decimal,YES,0,,|Shipped,bit,NO,0,,",Columns(doc,"referenced_table"));
 		}
@@ -98,12 +100,14 @@ namespace DLinqEntityGenerator.Tests
 			string template=new Uri(new Uri(typeof(DBHelper).Assembly.CodeBase),"Templates/execute_procedure.xsl").LocalPath;
 			Func<string,ProcedureTypes> classify=name => db.GetProcedureType(name,db.GetRoutineParameters(name),template,out rowset,out errors);
 			Assert.Equal(ProcedureTypes.Rowset,classify("GetCustomerOrders"));
-			Assert.Equal("OrderID,int,No ,1,|orderDate,datetime,YES,0,|Total,decimal,YES,0,|Shipped,bit,No ,0,",Columns(rowset));
+			Assert.Equal("OrderID,int,NO,1,|orderDate,datetime,YES,0,|Total,decimal,YES,0,|Shipped,bit,NO,0,",Columns(rowset));
 			Assert.Equal(ProcedureTypes.ReturnValue,classify("DeleteOldOrders"));
 			Assert.Equal(ProcedureTypes.UnableToHandleSQL,classify("AddCustomer"));
 			Assert.Contains("Number = 1048",errors);
 			Assert.Contains("EXEC [AddCustomer] NULL",errors);
 			db.CloseConnection();
+			Assert.Throws<InvalidOperationException>(delegate { db.GetRoutineParameters("AddCustomer"); });
+			Assert.Throws<InvalidOperationException>(delegate { db.GetFunctionColumns("OrderCount"); });
 		}
 
 		[Fact]

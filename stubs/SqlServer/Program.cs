@@ -209,13 +209,14 @@ namespace SqlServer
 		}
 
 		/// <summary>
-		/// Runs a statement on MariaDB: EXEC becomes CALL, and under SET FMTONLY ON the statement
-		/// runs in a transaction that is rolled back and only the column metadata is answered.
+		/// Runs a statement on MariaDB: EXEC becomes CALL and [name] `name`, and under SET FMTONLY ON
+		/// the statement runs in a transaction that is rolled back and only the column metadata is
+		/// answered.
 		/// </summary>
 		void Execute(string sql,List<MySqlParameter> parameters,BinaryWriter w)
 		{
 			bool schemaOnly=sql.Contains("SET FMTONLY ON");
-			sql=Regex.Replace(sql,@"SET FMTONLY O(N|FF);|[\[\]]","").Trim().TrimEnd(';');
+			sql=Regex.Replace(sql,@"SET FMTONLY O(N|FF);","").Replace('[','`').Replace(']','`').Trim().TrimEnd(';');
 			sql=Regex.Replace(sql,@"^EXEC(UTE)?\s+(\S+)\s*(.*)$","CALL $2($3)",RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			MySqlTransaction tx=schemaOnly ? db.BeginTransaction() : null;
 			try
