@@ -98,7 +98,7 @@ namespace DLinqEntityGenerator
 				{
 					// The command is reported as both supported and enabled, so it stays available
 					// whatever the solution state.
-					status = (vsCommandStatus)vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
+					status = vsCommandStatus.vsCommandStatusEnabled | vsCommandStatus.vsCommandStatusSupported;
 				}
 			}
 		}
@@ -130,10 +130,9 @@ namespace DLinqEntityGenerator
 					}
 					catch (Exception ex)
 					{
-						Exception iEx=null;
 						// Walks the whole InnerException chain, one message box per level, so the
 						// root cause is also shown.
-						for (iEx=ex;iEx!=null;iEx=iEx.InnerException)
+						for (Exception iEx=ex;iEx!=null;iEx=iEx.InnerException)
 						{
 							MessageBox.Show(iEx.Message,"Error",MessageBoxButtons.OK,MessageBoxIcon.Error);
 						}
@@ -437,8 +436,7 @@ namespace DLinqEntityGenerator
 				{
 					// The same inner-exception walk as in Exec. The progress bar is then reset so
 					// it does not stay visible after a failure.
-					Exception iEx=null;
-					for (iEx=ex;iEx!=null;iEx=iEx.InnerException)
+					for (Exception iEx=ex;iEx!=null;iEx=iEx.InnerException)
 					{
 					   MessageBox.Show(iEx.Message,"Error",MessageBoxButtons.OK,MessageBoxIcon.Error);
 					}
