@@ -118,9 +118,6 @@ namespace DLinqEntityGenerator
 			string s=string.Empty;
 			try
 			{
-				XmlNamespaceManager nsmgr = new XmlNamespaceManager(xslTemplateDoc.NameTable);
-				nsmgr.AddNamespace("xsl", "http://www.w3.org/1999/XSL/Transform");
-	
 				XmlUrlResolver res = new XmlUrlResolver();
 				
 				XslCompiledTransform oTransform=new XslCompiledTransform();
@@ -155,10 +152,9 @@ namespace DLinqEntityGenerator
 
 		public string Transform(XmlDocument xmlDoc, string xslTemplatePath)
 		{
-			XmlDocument xslIndexDoc;	
-			xslIndexDoc=new XmlDocument();
-			xslIndexDoc.Load(xslTemplatePath);
-			return Transform(xmlDoc,xslIndexDoc);
+			XmlDocument xslTemplateDoc=new XmlDocument();
+			xslTemplateDoc.Load(xslTemplatePath);
+			return Transform(xmlDoc,xslTemplateDoc);
 		}
 
 		
