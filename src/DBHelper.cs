@@ -179,13 +179,6 @@ namespace DLinqEntityGenerator
 				xmlTable.LoadXml(xmlRdr.ReadOuterXml());
 				
 			}
-			catch(Exception e)
-			{
-				for (Exception iEx=e;iEx!=null;iEx=iEx.InnerException)
-				{
-				}					
-				throw;
-			}
 			finally
 			{
 				// Closing the reader frees the shared connection for the next command.
@@ -216,13 +209,6 @@ namespace DLinqEntityGenerator
 				xmlTable.LoadXml(xmlRdr.ReadOuterXml());
 				
 			}
-			catch(Exception e)
-			{
-				for (Exception iEx=e;iEx!=null;iEx=iEx.InnerException)
-				{
-				}					
-				throw;
-			}
 			finally
 			{
 				if (xmlRdr!=null)
@@ -251,13 +237,6 @@ namespace DLinqEntityGenerator
 
 				xmlTable.LoadXml(xmlRdr.ReadOuterXml());
 				
-			}
-			catch(Exception e)
-			{
-				for (Exception iEx=e;iEx!=null;iEx=iEx.InnerException)
-				{
-				}					
-				throw;
 			}
 			finally
 			{
