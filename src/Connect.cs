@@ -410,15 +410,11 @@ namespace DLinqEntityGenerator
 						
 
 						
-						XmlDocument xmlTable=new XmlDocument();
-
-						// The map is transformed from the same markup as the data context, so both
-						// see the same objects.
-						xmlTable.LoadXml(strDBObjectsXML);
-						
 						xslDoc=DbHelper.SetXslDocumentParameters(PathPart + @"\Templates\map.xsl",htParameters);
 						
-						string s=DbHelper.Transform(xmlTable,xslDoc);
+						// The map is transformed from the same document as the data context, so
+						// both see the same objects.
+						string s=DbHelper.Transform(DBObjectsDoc,xslDoc);
 
 						//CREATE FILE
 						StreamWriter swFile=new StreamWriter(e.XmlMapFileName);
